@@ -108,11 +108,13 @@ namespace TestGBFIR_GUI_CS
                             gbimage.LockBits(new Rectangle(0, 0, gbimage.Width, gbimage.Height),
                             ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
                         // Marshal.Copy has no pointer-to-pointer form, so pixels go through the
-                        // managed array; a 256 x 360 image gives 92160 bytes.
+                        // managed array; a 256 x 360 image gives 92160 bytes. Locked rows are
+                        // padded to bmpdata.Stride, so they are copied one by one.
                         imageBuffPtr = Marshal.AllocHGlobal((gbimage.Width * gbimage.Height));
                         int len = gbimage.Height * gbimage.Width;
                         imageBuffMngd = new byte[len];
-                        Marshal.Copy(bmpdata.Scan0, imageBuffMngd, 0, imageBuffMngd.Length);
+                        for (int row = 0; row < gbimage.Height; row++)
+                            Marshal.Copy(bmpdata.Scan0 + row * bmpdata.Stride, imageBuffMngd, row * gbimage.Width, gbimage.Width);
                         Marshal.Copy(imageBuffMngd, 0, imageBuffPtr, imageBuffMngd.Length);
                         gbimage.UnlockBits(bmpdata);
                         // These codes must match the ones read back when a record is opened: 0x00
@@ -356,10 +358,16 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         // the output format for every finger.
                         if (imageCompAlg == 0)
                         {
-                            // Wraps imageBuff without copying it, with stride equal to the width
-                            // and one byte per pixel, so the image is saved before imageBuff is
-                            // freed below.
-                            Bitmap image = new Bitmap(imageWidth, imageHeight, imageWidth, System.Drawing.Imaging.PixelFormat.Format8bppIndexed, imageBuff);
+                            // GDI+ rows are padded to a multiple of four bytes, so the pixels are
+                            // copied row by row, one byte each, into the bitmap's own locked rows.
+                            Bitmap image = new Bitmap(imageWidth, imageHeight, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+                            BitmapData imageData = image.LockBits(new Rectangle(0, 0, imageWidth, imageHeight),
+                                ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+                            byte[] pixels = new byte[imageBuffLen];
+                            Marshal.Copy(imageBuff, pixels, 0, imageBuffLen);
+                            for (int row = 0; row < imageHeight; row++)
+                                Marshal.Copy(pixels, row * imageWidth, imageData.Scan0 + row * imageData.Stride, imageWidth);
+                            image.UnlockBits(imageData);
                             ColorPalette pal = image.Palette;
                             // The palette getter returns a copy, so entries are set on it and it
                             // is assigned back; entry i becomes grey level i, 0 black and 255

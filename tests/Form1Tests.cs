@@ -14,7 +14,8 @@ using Xunit;
 // boxes they open are answered from a timer.
 public class Form1Tests : IDisposable
 {
-    const int Width = 16, Height = 12;
+    // A width that is not a multiple of four, so the bitmaps' rows are padded.
+    const int Width = 13, Height = 12;
     readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     readonly Form1 form = new Form1();
     readonly List<string> shownMessages = new List<string>();
@@ -86,7 +87,8 @@ public class Form1Tests : IDisposable
                 palette.Entries[i] = Color.FromArgb(i, i, i);
             image.Palette = palette;
             BitmapData data = image.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
-            Marshal.Copy(GreyLevels(), 0, data.Scan0, Width * Height);
+            for (int row = 0; row < Height; row++)
+                Marshal.Copy(GreyLevels(), row * Width, data.Scan0 + row * data.Stride, Width);
             image.UnlockBits(data);
             string path = Path.Combine(dir, name);
             image.Save(path, format);
@@ -100,7 +102,8 @@ public class Form1Tests : IDisposable
         {
             BitmapData data = image.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
             byte[] indexes = new byte[Width * Height];
-            Marshal.Copy(data.Scan0, indexes, 0, indexes.Length);
+            for (int row = 0; row < Height; row++)
+                Marshal.Copy(data.Scan0 + row * data.Stride, indexes, row * Width, Width);
             image.UnlockBits(data);
             return indexes.Select(index => image.Palette.Entries[index].R).ToArray();
         }
