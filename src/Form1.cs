@@ -90,7 +90,7 @@ namespace TestGBFIR_GUI_CS
                     // Specify image buffer and compression
                     // also create FIR record
 
-                    Bitmap gbimage = new Bitmap(dlgFilename);
+                    using Bitmap gbimage = new Bitmap(dlgFilename);
                     LogMessage("PixelFormat: " + gbimage.PixelFormat);
                     // Checked before the extension branch, so JPEG and PNG files must also decode
                     // to 8-bit indexed pixels even though their raw file bytes are stored.
@@ -185,6 +185,7 @@ namespace TestGBFIR_GUI_CS
                     {
                         ShowError("GBFIR_AddImageToFIR", (int)retVal);
                         Marshal.FreeHGlobal(imageBuffPtr);
+                        GBFIR_DllWrapper.GBFIR_FreeFIR();
                         return;
                     }
                     this.MessagesListBox.Items.Add("image added to FIR succesfully");
@@ -201,6 +202,7 @@ namespace TestGBFIR_GUI_CS
                     {
                         ShowError("GBFIR_WriteFIRToBuffer", (int)retVal);
                         Marshal.FreeHGlobal(TotalFIRBuff);
+                        GBFIR_DllWrapper.GBFIR_FreeFIR();
                         return;
                     }
                     this.MessagesListBox.Items.Add("FIR written to buffer succesfully");
@@ -216,6 +218,7 @@ namespace TestGBFIR_GUI_CS
                     // The image array is reused to carry the record bytes to the file.
                     imageBuffMngd = new byte[TotalFIRBuffLen];
                     Marshal.Copy(TotalFIRBuff, imageBuffMngd, 0, TotalFIRBuffLen);
+                    Marshal.FreeHGlobal(TotalFIRBuff);
                     File.WriteAllBytes(firfilename, imageBuffMngd);
                     this.MessagesListBox.Items.Add("FIR saved in " + firfilename);
                 }
@@ -283,10 +286,12 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         ref imageAcqLevel, imageAcqLevelPtr, ref captueDeviceID, ref scaleUnits,
                         ref scanResolutionH, ref scanResolutionV, ref imageResolutionH, ref imageResolutionV,
                         ref pixelDepth, ref imageCompAlg );
+                    Marshal.FreeHGlobal(imageAcqLevelPtr);
                     if (retVal != 0)
                     {
                         ShowError("GBFIR_GetFIRHeaderFields", (int)retVal);
                         Marshal.FreeHGlobal(TotalFIRBuff);
+                        GBFIR_DllWrapper.GBFIR_FreeFIR();
                         return;
                     }
                     this.MessagesListBox.Items.Add("FIR fields got succesfully");
@@ -320,6 +325,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         if (retVal != 0)
                         {
                             ShowError("GBFIR_GetFingerRecordHeaderFields", (int)retVal);
+                            GBFIR_DllWrapper.GBFIR_FreeFIR();
                             return;
                         }
                         this.MessagesListBox.Items.Add("    Count View = " + countView);
@@ -333,6 +339,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         if (retVal != 0)
                         {
                             ShowError("GBFIR_GetFingerImageSize", (int)retVal);
+                            GBFIR_DllWrapper.GBFIR_FreeFIR();
                             return;
                         }
                         // Sized from GBFIR_GetFingerImageSize, so that call must come before
@@ -345,6 +352,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         {
                             ShowError("GBFIR_GetFingerImage", (int)retVal);
                             Marshal.FreeHGlobal(imageBuff);
+                            GBFIR_DllWrapper.GBFIR_FreeFIR();
                             return;
                         }
                         this.MessagesListBox.Items.Add("    Image Width = " + imageWidth);
@@ -360,7 +368,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         {
                             // GDI+ rows are padded to a multiple of four bytes, so the pixels are
                             // copied row by row, one byte each, into the bitmap's own locked rows.
-                            Bitmap image = new Bitmap(imageWidth, imageHeight, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+                            using Bitmap image = new Bitmap(imageWidth, imageHeight, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
                             BitmapData imageData = image.LockBits(new Rectangle(0, 0, imageWidth, imageHeight),
                                 ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
                             byte[] pixels = new byte[imageBuffLen];
