@@ -29,7 +29,7 @@ namespace TestGBFIR_GUI_CS
         /// </summary>
         public void ShowError(String Function, int RetVal)
         {
-            String messageToLog = "Function " + Function + " returned " + (int)RetVal;
+            String messageToLog = "Function " + Function + " returned " + RetVal;
             MessageBox.Show(messageToLog);
             MessagesListBox.Items.Add(messageToLog);
         }
@@ -161,7 +161,7 @@ namespace TestGBFIR_GUI_CS
                     );
                     if (retVal != 0)
                     {
-                        ShowError("GBFIR_CreateFIR", (int)retVal);
+                        ShowError("GBFIR_CreateFIR", retVal);
                         // Each early return frees the image buffer itself; the catch block below
                         // frees nothing.
                         Marshal.FreeHGlobal(imageBuffPtr);
@@ -183,7 +183,7 @@ namespace TestGBFIR_GUI_CS
                     );
                     if (retVal != 0)
                     {
-                        ShowError("GBFIR_AddImageToFIR", (int)retVal);
+                        ShowError("GBFIR_AddImageToFIR", retVal);
                         Marshal.FreeHGlobal(imageBuffPtr);
                         GBFIR_DllWrapper.GBFIR_FreeFIR();
                         return;
@@ -200,7 +200,7 @@ namespace TestGBFIR_GUI_CS
                     retVal = GBFIR_DllWrapper.GBFIR_WriteFIRToBuffer(TotalFIRBuff);
                     if (retVal != 0)
                     {
-                        ShowError("GBFIR_WriteFIRToBuffer", (int)retVal);
+                        ShowError("GBFIR_WriteFIRToBuffer", retVal);
                         Marshal.FreeHGlobal(TotalFIRBuff);
                         GBFIR_DllWrapper.GBFIR_FreeFIR();
                         return;
@@ -272,7 +272,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                     int retVal = GBFIR_DllWrapper.GBFIR_ReadFIRFromBuffer(TotalFIRBuff, TotalFIRBuffMngd.Length, firStorageTypes);
                     if (retVal != 0)
                     {
-                        ShowError("GBFIR_ReadFIRFromBuffer", (int)retVal);
+                        ShowError("GBFIR_ReadFIRFromBuffer", retVal);
                         Marshal.FreeHGlobal(TotalFIRBuff);
                         return;
                     }
@@ -289,7 +289,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                     Marshal.FreeHGlobal(imageAcqLevelPtr);
                     if (retVal != 0)
                     {
-                        ShowError("GBFIR_GetFIRHeaderFields", (int)retVal);
+                        ShowError("GBFIR_GetFIRHeaderFields", retVal);
                         Marshal.FreeHGlobal(TotalFIRBuff);
                         GBFIR_DllWrapper.GBFIR_FreeFIR();
                         return;
@@ -324,7 +324,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                             ref countView, ref viewNumber, ref imageQuality, ref fingerPosition, ref impressionType);
                         if (retVal != 0)
                         {
-                            ShowError("GBFIR_GetFingerRecordHeaderFields", (int)retVal);
+                            ShowError("GBFIR_GetFingerRecordHeaderFields", retVal);
                             GBFIR_DllWrapper.GBFIR_FreeFIR();
                             return;
                         }
@@ -338,7 +338,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         retVal = GBFIR_DllWrapper.GBFIR_GetFingerImageSize(recIndex, ref imageBuffLen);
                         if (retVal != 0)
                         {
-                            ShowError("GBFIR_GetFingerImageSize", (int)retVal);
+                            ShowError("GBFIR_GetFingerImageSize", retVal);
                             GBFIR_DllWrapper.GBFIR_FreeFIR();
                             return;
                         }
@@ -350,7 +350,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         retVal = GBFIR_DllWrapper.GBFIR_GetFingerImage(recIndex, imageBuff, ref imageWidth, ref imageHeight);
                         if (retVal != 0)
                         {
-                            ShowError("GBFIR_GetFingerImage", (int)retVal);
+                            ShowError("GBFIR_GetFingerImage", retVal);
                             Marshal.FreeHGlobal(imageBuff);
                             GBFIR_DllWrapper.GBFIR_FreeFIR();
                             return;
