@@ -63,9 +63,9 @@ namespace TestGBFIR_GUI_CS
             try
             {
                 // Open file selector popup window
-                OpenFileDialog imagefile = new OpenFileDialog();
-                imagefile.ShowDialog();
-                String dlgFilename = imagefile.FileName;
+                OpenFileDialog fileDialog = new OpenFileDialog();
+                fileDialog.ShowDialog();
+                String dlgFilename = fileDialog.FileName;
 
                 // The result of ShowDialog is not checked; cancelling leaves FileName empty, which
                 // this test catches.
@@ -75,11 +75,11 @@ namespace TestGBFIR_GUI_CS
                     MessagesListBox.Items.Clear();
 
                     // directory path to saved files
-                    String dirFilePath = Path.GetDirectoryName(imagefile.FileName);
+                    String dirFilePath = Path.GetDirectoryName(fileDialog.FileName);
                     // filename without extension to saved files
-                    String fileRootName = Path.GetFileNameWithoutExtension(imagefile.FileName);
+                    String fileRootName = Path.GetFileNameWithoutExtension(fileDialog.FileName);
                     // original file extension
-                    String fileExtension = Path.GetExtension(imagefile.FileName);
+                    String fileExtension = Path.GetExtension(fileDialog.FileName);
                     // unmanaged pointer of image buffer to be added
                     IntPtr imageBuffPtr = IntPtr.Zero;
                     // image managed buffer
@@ -123,14 +123,14 @@ namespace TestGBFIR_GUI_CS
                     }
                     else if (fileExtension == ".jpg")
                     {
-                        imageBuffMngd = File.ReadAllBytes(imagefile.FileName);
+                        imageBuffMngd = File.ReadAllBytes(fileDialog.FileName);
                         imageBuffPtr = Marshal.AllocHGlobal(imageBuffMngd.Length);
                         Marshal.Copy(imageBuffMngd, 0, imageBuffPtr, imageBuffMngd.Length);
                         compressionAlgorithm = 0x03;
                     }
                     else if (fileExtension == ".png")
                     {
-                        imageBuffMngd = File.ReadAllBytes(imagefile.FileName);
+                        imageBuffMngd = File.ReadAllBytes(fileDialog.FileName);
                         imageBuffPtr = Marshal.AllocHGlobal(imageBuffMngd.Length);
                         Marshal.Copy(imageBuffMngd, 0, imageBuffPtr, imageBuffMngd.Length);
                         compressionAlgorithm = 0x05;
@@ -142,12 +142,12 @@ namespace TestGBFIR_GUI_CS
                     }
 
                     // Create FIR
-                    int firStorageTypes = (StorageOptionsComboBox.SelectedIndex == 0) ? 1 : 2;
+                    int firStorageType = (StorageOptionsComboBox.SelectedIndex == 0) ? 1 : 2;
                     int retVal;
                     // No handle is returned; the add, length and write calls that follow act on
                     // the record this call sets up, until GBFIR_FreeFIR.
                     retVal = GBFIR_DllWrapper.GBFIR_CreateFIR(       // create new FIR
-                                firStorageTypes,                     // storage type
+                                firStorageType,                      // storage type
                                 31,                                  // TOTAL FILE LENGTH
                                 IntPtr.Zero,                         // CreatorElement
                                 0,                                   // Scale
@@ -240,24 +240,24 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
             try
             {
                 // Open file selector popup window
-                OpenFileDialog imagefile = new OpenFileDialog();
-                imagefile.ShowDialog();
-                String dlgFilename = imagefile.FileName;
+                OpenFileDialog fileDialog = new OpenFileDialog();
+                fileDialog.ShowDialog();
+                String dlgFilename = fileDialog.FileName;
 
                 if ((dlgFilename != null) && (dlgFilename != ""))
                 {
-                    string extension = Path.GetExtension(imagefile.FileName);
+                    string extension = Path.GetExtension(fileDialog.FileName);
                     this.MessagesListBox.Items.Add("extension: " + extension);
-                    int firStorageTypes;
+                    int firStorageType;
                     // The extension alone decides the storage type passed to the reader, so these
                     // names must stay as written when saving.
                     if (extension == ".fir-iso")
                     {
-                        firStorageTypes = 1;
+                        firStorageType = 1;
                     }
                     else if (extension == ".fir-ansi")
                     {
-                        firStorageTypes = 2;
+                        firStorageType = 2;
                     }
                     else
                     {
@@ -266,10 +266,10 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                     }
 
                     // Read FIR
-                    byte[] TotalFIRBuffMngd = File.ReadAllBytes(imagefile.FileName);
+                    byte[] TotalFIRBuffMngd = File.ReadAllBytes(fileDialog.FileName);
                     IntPtr TotalFIRBuff = Marshal.AllocHGlobal(TotalFIRBuffMngd.Length);  // allocate unmanaged memory
                     Marshal.Copy(TotalFIRBuffMngd, 0, TotalFIRBuff, TotalFIRBuffMngd.Length);
-                    int retVal = GBFIR_DllWrapper.GBFIR_ReadFIRFromBuffer(TotalFIRBuff, TotalFIRBuffMngd.Length, firStorageTypes);
+                    int retVal = GBFIR_DllWrapper.GBFIR_ReadFIRFromBuffer(TotalFIRBuff, TotalFIRBuffMngd.Length, firStorageType);
                     if (retVal != 0)
                     {
                         ShowError("GBFIR_ReadFIRFromBuffer", retVal);
@@ -278,15 +278,15 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                     }
                     this.MessagesListBox.Items.Add("FIR read from buffer succesfully");
 
-                    UInt16 imageAcqLevel = 0, captueDeviceID = 0, scanResolutionH = 0, scanResolutionV = 0,
+                    UInt16 imageAcqLevel = 0, captureDeviceID = 0, scanResolutionH = 0, scanResolutionV = 0,
                         imageResolutionH = 0, imageResolutionV = 0;
                     byte scaleUnits = 0, pixelDepth = 0, imageCompAlg = 0;
-                    IntPtr imageAcqLevelPtr = Marshal.AllocHGlobal(4);
+                    IntPtr creatorElementPtr = Marshal.AllocHGlobal(4);
                     retVal = GBFIR_DllWrapper.GBFIR_GetFIRHeaderFields(
-                        ref imageAcqLevel, imageAcqLevelPtr, ref captueDeviceID, ref scaleUnits,
+                        ref imageAcqLevel, creatorElementPtr, ref captureDeviceID, ref scaleUnits,
                         ref scanResolutionH, ref scanResolutionV, ref imageResolutionH, ref imageResolutionV,
                         ref pixelDepth, ref imageCompAlg );
-                    Marshal.FreeHGlobal(imageAcqLevelPtr);
+                    Marshal.FreeHGlobal(creatorElementPtr);
                     if (retVal != 0)
                     {
                         ShowError("GBFIR_GetFIRHeaderFields", retVal);
@@ -296,7 +296,7 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                     }
                     this.MessagesListBox.Items.Add("FIR fields got succesfully");
                     this.MessagesListBox.Items.Add("FIR ImageAcquisitionLevel: " + imageAcqLevel);
-                    this.MessagesListBox.Items.Add("FIR CaptureDeviceID: " + captueDeviceID);
+                    this.MessagesListBox.Items.Add("FIR CaptureDeviceID: " + captureDeviceID);
                     this.MessagesListBox.Items.Add("FIR ScaleUnits: " + scaleUnits);
                     this.MessagesListBox.Items.Add("FIR ScanResolutionH: " + scanResolutionH);
                     this.MessagesListBox.Items.Add("FIR ScanResolutionV: " + scanResolutionV);
@@ -359,8 +359,8 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         this.MessagesListBox.Items.Add("    Image Height = " + imageHeight);
 
                         // write the image to a file
-                        String fileName = Path.GetDirectoryName(imagefile.FileName) + '/' +
-                            Path.GetFileNameWithoutExtension(imagefile.FileName) + '_' + recIndex;
+                        String fileName = Path.GetDirectoryName(fileDialog.FileName) + '/' +
+                            Path.GetFileNameWithoutExtension(fileDialog.FileName) + '_' + recIndex;
 
                         // The compression code comes from the record header, so one value decides
                         // the output format for every finger.
