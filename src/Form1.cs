@@ -110,9 +110,8 @@ namespace TestGBFIR_GUI_CS
                         // Marshal.Copy has no pointer-to-pointer form, so pixels go through the
                         // managed array; a 256 x 360 image gives 92160 bytes. Locked rows are
                         // padded to bmpdata.Stride, so they are copied one by one.
-                        imageBuffPtr = Marshal.AllocHGlobal((gbimage.Width * gbimage.Height));
-                        int len = gbimage.Height * gbimage.Width;
-                        imageBuffMngd = new byte[len];
+                        imageBuffPtr = Marshal.AllocHGlobal(gbimage.Width * gbimage.Height);
+                        imageBuffMngd = new byte[gbimage.Height * gbimage.Width];
                         for (int row = 0; row < gbimage.Height; row++)
                             Marshal.Copy(bmpdata.Scan0 + row * bmpdata.Stride, imageBuffMngd, row * gbimage.Width, gbimage.Width);
                         Marshal.Copy(imageBuffMngd, 0, imageBuffPtr, imageBuffMngd.Length);
@@ -235,7 +234,7 @@ namespace TestGBFIR_GUI_CS
             }
         }
 
-private void OpenFIRButton_Click(object sender, EventArgs e)
+        private void OpenFIRButton_Click(object sender, EventArgs e)
         {
             try
             {
@@ -368,9 +367,9 @@ private void OpenFIRButton_Click(object sender, EventArgs e)
                         {
                             // GDI+ rows are padded to a multiple of four bytes, so the pixels are
                             // copied row by row, one byte each, into the bitmap's own locked rows.
-                            using Bitmap image = new Bitmap(imageWidth, imageHeight, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+                            using Bitmap image = new Bitmap(imageWidth, imageHeight, PixelFormat.Format8bppIndexed);
                             BitmapData imageData = image.LockBits(new Rectangle(0, 0, imageWidth, imageHeight),
-                                ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+                                ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
                             byte[] pixels = new byte[imageBuffLen];
                             Marshal.Copy(imageBuff, pixels, 0, imageBuffLen);
                             for (int row = 0; row < imageHeight; row++)
