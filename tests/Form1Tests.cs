@@ -87,8 +87,9 @@ public class Form1Tests : IDisposable
                 palette.Entries[i] = Color.FromArgb(i, i, i);
             image.Palette = palette;
             BitmapData data = image.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+            byte[] levels = GreyLevels();
             for (int row = 0; row < Height; row++)
-                Marshal.Copy(GreyLevels(), row * Width, data.Scan0 + row * data.Stride, Width);
+                Marshal.Copy(levels, row * Width, data.Scan0 + row * data.Stride, Width);
             image.UnlockBits(data);
             string path = Path.Combine(dir, name);
             image.Save(path, format);
